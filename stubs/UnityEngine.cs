@@ -14,7 +14,7 @@ using System.Reflection;
 
 namespace UnityEngine {
     public class Object {
-        public string name { get; set; }
+        public virtual string name { get; set; }
 
         public static T Instantiate<T>(T original) where T : Object {
             return Instantiate(original, null, true);
@@ -137,6 +137,11 @@ namespace UnityEngine {
     public class Component : Object {
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
+
+        public override string name {
+            get => gameObject.name;
+            set => gameObject.name = value;
+        }
 
         public T GetComponent<T>() {
             return gameObject.GetComponent<T>();
