@@ -59,14 +59,17 @@ namespace UnityEngine {
             if (value is Object o) {
                 return copies.TryGetValue(o, out Object copy) ? copy : o;
             }
-            if (value is IList list && (value is Array || value.GetType().IsGenericType)) {
-                IList result = value is Array array ? (IList)array.Clone() : (IList)Activator.CreateInstance(value.GetType());
-                for (int i = 0; i < list.Count; ++i) {
-                    if (value is Array) {
-                        result[i] = Remap(list[i], copies);
-                    } else {
-                        result.Add(Remap(list[i], copies));
-                    }
+            if (value is Array array) {
+                var result = (Array)array.Clone();
+                for (int i = 0; i < result.Length; ++i) {
+                    result.SetValue(Remap(array.GetValue(i), copies), i);
+                }
+                return result;
+            }
+            if (value is IList list) {
+                var result = (IList)Activator.CreateInstance(value.GetType());
+                foreach (object item in list) {
+                    result.Add(Remap(item, copies));
                 }
                 return result;
             }
@@ -122,15 +125,18 @@ namespace UnityEngine {
         }
 
         public T GetComponentInChildren<T>() {
-            return Active().SelectMany(g => g.components.OfType<T>()).FirstOrDefault();
+            return InChildren<T>().FirstOrDefault();
         }
 
-        /// <summary>This object and its descendants, depth first, skipping inactive ones.</summary>
-        internal IEnumerable<GameObject> Active() {
+        /// <summary>
+        /// The components of this object and then of its descendants, depth first, skipping
+        /// inactive objects.
+        /// </summary>
+        internal IEnumerable<T> InChildren<T>() {
             if (!active) {
-                return Enumerable.Empty<GameObject>();
+                return Enumerable.Empty<T>();
             }
-            return new[] { this }.Concat(transform.children.SelectMany(c => c.gameObject.Active()));
+            return components.OfType<T>().Concat(transform.children.SelectMany(c => c.gameObject.InChildren<T>()));
         }
     }
 
@@ -152,7 +158,7 @@ namespace UnityEngine {
         }
 
         public T[] GetComponentsInChildren<T>() {
-            return gameObject.Active().SelectMany(g => g.components.OfType<T>()).ToArray();
+            return gameObject.InChildren<T>().ToArray();
         }
     }
 
@@ -360,7 +366,7 @@ namespace UnityEngine {
                 Doomed.Remove(doomed);
                 Object.Destroy(doomed.Item1);
             }
-            List<MonoBehaviour> live = Roots.ToList().SelectMany(g => g.Active()).SelectMany(g => g.components.OfType<MonoBehaviour>()).ToList();
+            List<MonoBehaviour> live = Roots.SelectMany(g => g.InChildren<MonoBehaviour>()).ToList();
             foreach (MonoBehaviour b in live.Where(b => !b.started)) {
                 b.started = true;
                 Call(b, "Start");
