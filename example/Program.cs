@@ -24,6 +24,7 @@ ModLoader.LoadedMods.Where(m => m.LoadInMenu).ToList().ForEach(m => m.OnMenuLoad
 ModLoader.LoadedMods.Where(m => m.LoadInDB).ToList().ForEach(m => m.dbLoad());
 Console.WriteLine($"mod {mod.Name} by {mod.Author}, version {mod.Version}; loaded: {string.Join(", ", ModLoader.LoadedMods.Select(m => m.ID))}");
 Console.WriteLine($"database gun: {string.Join(", ", itemdatabase.d.gbbgun.GetComponents<Component>().Select(c => c.GetType().Name))}; ammo: {string.Join(", ", itemdatabase.d.gbbgunammo.GetComponents<Component>().Select(c => c.GetType().Name))}");
+// A first frame in the menu, where the mods' Update finds the iron sights mod before a gun starts.
 Run(1);
 
 // The game: a gun away from the origin and turned, in the player's hand, and an ammo item.
