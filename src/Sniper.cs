@@ -373,11 +373,11 @@ namespace Sniper {
 
                 if (BulletPayload != null && BulletCasing != null) {
                     ShellLoaded = RifleScript.HasAmmo();
-                    // When HasAmmo changes in either direction, both the payload and the casing
-                    // are shown.
+                    // When HasAmmo changes, the payload and the casing are shown only if a round
+                    // is now loaded.
                     if (ShellLoaded != ShellLoadedPrevious) {
-                        BulletPayload.SetActive(true);
-                        BulletCasing.SetActive(true);
+                        BulletPayload.SetActive(ShellLoaded);
+                        BulletCasing.SetActive(ShellLoaded);
                         ShellLoadedPrevious = ShellLoaded;
                     }
                     //fire shell ejection

@@ -170,11 +170,11 @@ public class SniperTests {
         GameObject casing = gun.transform.Find("SniperPrefab/Bullet/Casing").gameObject;
         Assert.False(payload.activeSelf || casing.activeSelf);
 
-        weapon.ammo = 1;
+        weapon.ammo = 2;
         frames(1);
         Assert.True(payload.activeSelf && casing.activeSelf);
         weapon.ActuallyShotTime = Time.time + 1 / 60f;
-        weapon.ammo = 0;
+        weapon.ammo = 1;
         frames(1);
         Assert.False(payload.activeSelf);
         Assert.True(casing.activeSelf);
@@ -189,6 +189,9 @@ public class SniperTests {
         Assert.Equal(casing.transform.position.ToString(), ejected.transform.position.ToString());
         Assert.Equal(0.1f, ejected.GetComponent<Rigidbody>().mass);
         Assert.True(Physics.GetIgnoreCollision(ejected.GetComponent<BoxCollider>(), gun.GetComponent<CapsuleCollider>()));
+        weapon.ammo = 0;
+        frames(1);
+        Assert.False(payload.activeSelf || casing.activeSelf);
         frames(60 * 60);
         Assert.DoesNotContain(Engine.Roots, g => g.name == "EjectedCasing");
     }
