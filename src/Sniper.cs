@@ -40,9 +40,7 @@ namespace Sniper {
 
         public override void OnMenuLoad() {
             var bundle = LoadAssets.LoadBundle(this, "sniper");
-            {
-                PrefabArray = bundle.LoadAllAssets<GameObject>();
-            }
+            PrefabArray = bundle.LoadAllAssets<GameObject>();
             // Unload(false) frees the bundle but keeps the prefabs already loaded into PrefabArray
             // usable.
             bundle.Unload(false);
